@@ -27,6 +27,7 @@ static class Ui
     static Ui()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
+        AppDomain.CurrentDomain.ProcessExit += (s, e) => { if (Directory.Exists(Data)) Directory.Delete(Data, true); };
         var thread = new Thread(() =>
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
