@@ -17,7 +17,7 @@ using Xunit;
 /// </summary>
 static class Ui
 {
-    public static readonly string Data = Path.Combine(Path.GetTempPath(), "telderel-tests-" + Guid.NewGuid().ToString("N"));
+    public static readonly string Data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "user-data");
     public static readonly List<string> Seen = new List<string>();
     /// <summary>Gives each open dialog its result; null leaves it open for now.</summary>
     public static Func<Form, DialogResult?> Answer;
@@ -27,7 +27,6 @@ static class Ui
     static Ui()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
-        AppDomain.CurrentDomain.ProcessExit += (s, e) => { if (Directory.Exists(Data)) Directory.Delete(Data, true); };
         var thread = new Thread(() =>
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());

@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Starts (hub.sh start) or stops (hub.sh stop) the hub stand-in on 127.0.0.1:443. It answers for the
 # four host names the tracker calls, which are mapped to 127.0.0.1 in /etc/hosts, with a self-signed
-# certificate that Mono trusts for this user (run the tracker with the same HOME). Its log, one line
+# certificate that Mono trusts for this user (run the tracker with the same HOME); each checkout
+# makes its own, with its own name, and the last one started is the one trusted. Its log, one line
 # a request, is stubs/hub/run/hub.log.
 set -e
 cd "$(dirname "$0")"
@@ -12,7 +13,7 @@ rm -f run/hub.pid
 [ "$1" = stop ] && exit 0
 mkdir -p run
 if [ ! -f run/hub.crt ]; then
-  openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=TeldeRel hub stand-in" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 825 -subj "/CN=TeldeRel hub stand-in $(date +%s)" \
     -addext "subjectAltName=$(printf 'DNS:%s,' $names | sed 's/,$//')" -addext "basicConstraints=critical,CA:TRUE" \
     -keyout run/hub.key -out run/hub.crt 2>/dev/null
 fi
