@@ -27,6 +27,12 @@ public class TrackerTests
         agent.Press("Start work session");
     }
 
+    static void StartSynced(WorkAgent agent)
+    {
+        Start(agent, Hub.Device);
+        Ui.Until(() => Status(agent).StartsWith("Tracking visible - synced "));
+    }
+
     [Fact]
     public void StartWorkSessionPostsTheActiveStatus()
     {
@@ -36,8 +42,7 @@ public class TrackerTests
         {
             var agent = Open();
             var mark = Hub.Mark();
-            Start(agent, Hub.Device);
-            Ui.Until(() => Status(agent).StartsWith("Tracking visible - synced "));
+            StartSynced(agent);
             Assert.Contains("POST /api/device-agent 200 pc=" + Environment.MachineName + " recorded=[ACTIVE ", Hub.Since(mark));
             TrayItem(agent, "Exit");
             Assert.True(agent.IsDisposed);
@@ -84,8 +89,7 @@ public class TrackerTests
         {
             var agent = Open();
             agent.Get<CheckBox>("autoResume").Checked = true;
-            Start(agent, Hub.Device);
-            Ui.Until(() => Status(agent).StartsWith("Tracking visible - synced "));
+            StartSynced(agent);
             agent.Press("Pause tracking");
             Assert.False(agent.Get<System.Windows.Forms.Timer>("timer").Enabled);
             Assert.False(agent.Get<CheckBox>("consent").Checked || agent.Get<CheckBox>("autoResume").Checked);
@@ -106,8 +110,7 @@ public class TrackerTests
         {
             var agent = Open();
             agent.Get<CheckBox>("autoResume").Checked = true;
-            Start(agent, Hub.Device);
-            Ui.Until(() => Status(agent).StartsWith("Tracking visible - synced "));
+            StartSynced(agent);
             TrayItem(agent, "Exit");
             var next = Ui.Show(new WorkAgent());
             Ui.Until(() => Status(next).StartsWith("Tracking visible - synced "));
