@@ -12,8 +12,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Runs the forms on one STA thread, as the programs do, keeps the per-user data folder in a
-/// temporary place, and answers each modal dialog that the forms open, noting its text.
+/// Runs the forms on one STA thread, as the programs do, keeps the per-user data folder inside
+/// the test output, and answers each modal dialog that the forms open, noting its text.
 /// </summary>
 static class Ui
 {
