@@ -40,13 +40,14 @@ public class AttendanceTests
             Ui.Until(() => clock.Text != shown);
             Assert.StartsWith("Attendance (breaks excluded): ", clock.Text);
 
-            var breakBefore = Convert.ToInt32(form.Get<System.Collections.Generic.Dictionary<string, object>>("activeShift")["breakSeconds"]);
+            Func<int> breakSeconds = () => Convert.ToInt32(form.Get<System.Collections.Generic.Dictionary<string, object>>("activeShift")["breakSeconds"]);
+            var breakBefore = breakSeconds();
             form.Press("Start break");
             Ui.Until(() => Status(form).EndsWith("Attendance is on break."));
             Ui.Wait(1.5);
             form.Press("End break");
             Ui.Until(() => Status(form).EndsWith("Attendance is open. Log out before leaving."));
-            Assert.True(Convert.ToInt32(form.Get<System.Collections.Generic.Dictionary<string, object>>("activeShift")["breakSeconds"]) > breakBefore);
+            Assert.True(breakSeconds() > breakBefore);
 
             form.Get<TextBox>("task").Text = "Wrote the weekly report";
             form.Get<TextBox>("handover").Text = "Call the supplier at ten";
@@ -139,8 +140,7 @@ public class AttendanceTests
             list.SelectedIndex = post;
             tasks.Get<TextBox>("proof").Text = "https://example.org/morning-post";
             change("Mark complete / save link", "[COMPLETED]");
-            tasks.Press("Refresh task queue");
-            Ui.Until(() => tasks.Get<Button>("refresh").Enabled);
+            change("Refresh task queue", "[COMPLETED]");
             Assert.Equal("https://example.org/morning-post", tasks.Get<TextBox>("proof").Text);
 
             tasks.Get<TextBox>("reason").Text = " ";
