@@ -104,6 +104,22 @@ public class TrackerTests
     }
 
     [Fact]
+    public void APauseThatCannotBeSavedSaysSo()
+    {
+        Ui.Run(() =>
+        {
+            var agent = Open();
+            agent.Get<CheckBox>("autoResume").Checked = true;
+            StartSynced(agent);
+            // The saved "yes" stays while another handle holds the settings file.
+            using (new FileStream(agent.Get<string>("config"), FileMode.Open, FileAccess.Read, FileShare.None)) agent.Press("Pause tracking");
+            Ui.Until(() => Ui.Seen.Count == 1);
+            Assert.Equal("Could not save settings for this Windows user.", Ui.Seen[0]);
+            TrayItem(agent, "Exit");
+        });
+    }
+
+    [Fact]
     public void RememberedConsentStartsTrackingAtTheNextLaunch()
     {
         Ui.Run(() =>

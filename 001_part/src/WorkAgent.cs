@@ -212,10 +212,10 @@ public class WorkAgent : Form
         // enables it when that request ends.
         tracking=false; timer.Stop(); pendingPayload=null; url.Enabled=token.Enabled=true;start.Enabled=!sending;
         // Pausing withdraws consent and auto-start, and the saved settings reflect this on the
-        // next launch.
+        // next launch. When they cannot be saved, the user is told.
         consent.Checked=false;
         autoResume.Checked=false;
-        try{SaveConfig();}catch{}
+        try{SaveConfig();}catch{MessageBox.Show("Could not save settings for this Windows user.");}
         state.Text="Paused locally. Browser extension must also be paused separately.";
         tray.Text="TeldeRel Work Tracker - paused";
     }
