@@ -90,6 +90,9 @@ public class TrackerTests
             var agent = Open();
             agent.Get<CheckBox>("autoResume").Checked = true;
             StartSynced(agent);
+            // A pause that cannot be saved says so; pressed again once the file is free, it is saved.
+            using (new FileStream(agent.Get<string>("config"), FileMode.Open, FileAccess.Read, FileShare.None)) agent.Press("Pause tracking");
+            Assert.Equal(new[] { "Could not save settings for this Windows user." }, Ui.Seen);
             agent.Press("Pause tracking");
             Assert.False(agent.Get<System.Windows.Forms.Timer>("timer").Enabled);
             Assert.False(agent.Get<CheckBox>("consent").Checked || agent.Get<CheckBox>("autoResume").Checked);
@@ -100,22 +103,6 @@ public class TrackerTests
             Assert.False(next.Get<CheckBox>("consent").Checked || next.Get<CheckBox>("autoResume").Checked);
             Assert.StartsWith("Paused.", Status(next));
             TrayItem(next, "Exit");
-        });
-    }
-
-    [Fact]
-    public void APauseThatCannotBeSavedSaysSo()
-    {
-        Ui.Run(() =>
-        {
-            var agent = Open();
-            agent.Get<CheckBox>("autoResume").Checked = true;
-            StartSynced(agent);
-            // The saved "yes" stays while another handle holds the settings file.
-            using (new FileStream(agent.Get<string>("config"), FileMode.Open, FileAccess.Read, FileShare.None)) agent.Press("Pause tracking");
-            Ui.Until(() => Ui.Seen.Count == 1);
-            Assert.Equal("Could not save settings for this Windows user.", Ui.Seen[0]);
-            TrayItem(agent, "Exit");
         });
     }
 
