@@ -72,19 +72,18 @@ public class AttendanceForm : Form {
         // An ended shift is measured up to its end time, so the display stops growing after
         // logout.
         DateTime now = activeShift["endedAt"] != null ? Stamp(activeShift["endedAt"]) : serverNow.Add(sinceServer.Elapsed);
-        double breakSeconds = 0;
         // Recorded break time is subtracted from the elapsed time, and the result is never below
         // zero.
-        double attendanceSeconds = Math.Max(breakSeconds, (now - Stamp(activeShift["startedAt"])).TotalSeconds - Convert.ToInt32(activeShift["breakSeconds"]));
+        double attendanceSeconds = Math.Max(0, (now - Stamp(activeShift["startedAt"])).TotalSeconds - Convert.ToInt32(activeShift["breakSeconds"]));
         // A break still in progress is subtracted up to now, so time stands still while on break.
         if (activeShift["breakStartedAt"] != null) attendanceSeconds = Math.Max(0, attendanceSeconds - (now - Stamp(activeShift["breakStartedAt"])).TotalSeconds);
         // 28800 seconds is the eight-hour target. For example, 6h since arrival with 30 min of
         // breaks gives 05:30:00 attended and 02:30:00 remaining.
         double remaining = Math.Max(0, 28800 - attendanceSeconds);
-        double remainingToScheduled = (Stamp(activeShift["scheduledEndAt"]) - now).TotalSeconds; double d = Math.Max(remaining, remainingToScheduled);
+        double remainingToScheduled = (Stamp(activeShift["scheduledEndAt"]) - now).TotalSeconds;
         // Attendance shown is capped at 08:00:00, with the overflow shown separately. Times are
         // shifted six hours from UTC to match the Dhaka label.
-        timerLabel.Text = "Attendance (breaks excluded): " + Duration(Math.Min(28800, attendanceSeconds)) + "   Remaining: " + Duration(d) + "\nExtra beyond 8h: " + Duration(attendanceSeconds - 28800) + " | Shift end: " + Stamp(activeShift["scheduledEndAt"]).AddHours(6).ToString("dd MMM HH:mm") + " Dhaka";
+        timerLabel.Text = "Attendance (breaks excluded): " + Duration(Math.Min(28800, attendanceSeconds)) + "   Remaining: " + Duration(Math.Max(remaining, remainingToScheduled)) + "\nExtra beyond 8h: " + Duration(attendanceSeconds - 28800) + " | Shift end: " + Stamp(activeShift["scheduledEndAt"]).AddHours(6).ToString("dd MMM HH:mm") + " Dhaka";
     }
     private string AskEarlyReason() {
         using (Form dialog = new Form()) {

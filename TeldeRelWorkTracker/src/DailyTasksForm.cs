@@ -97,13 +97,12 @@ public class DailyTasksForm : Form
         complete.Enabled = reopen.Enabled = refresh.Enabled = hold.Enabled = cancel.Enabled = list.Enabled = false;
         try
         {
-            var item = new Dictionary<string, object>();
+            var payload = new Dictionary<string, object>();
             // A null status means a plain refresh: only action, pcName and sessionToken are sent,
             // with no task fields.
-            item.Add("action", nextStatus == null ? "status" : "checklist");
-            item.Add("pcName", Environment.MachineName);
-            item.Add("sessionToken", sessionToken);
-            var payload = item;
+            payload.Add("action", nextStatus == null ? "status" : "checklist");
+            payload.Add("pcName", Environment.MachineName);
+            payload.Add("sessionToken", sessionToken);
             // The task is looked up by the captured index in the local list, so it must still
             // match the list shown when the button was pressed.
             if (nextStatus != null) { payload["taskId"] = Convert.ToString(tasks[selected]["id"]); payload["status"] = nextStatus; payload["reason"] = reason.Text.Trim(); payload["proofUrl"] = proof.Text.Trim(); }

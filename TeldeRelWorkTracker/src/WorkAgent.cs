@@ -134,7 +134,7 @@ public class WorkAgent : Form
                 Directory.CreateDirectory(folder);
                 string installerPath=Path.Combine(folder,"TorraNexSetup.exe");
                 File.WriteAllBytes(installerPath,installer);
-                var start=new ProcessStartInfo(installerPath);start.UseShellExecute=true;Process.Start(start);
+                Process.Start(new ProcessStartInfo(installerPath){UseShellExecute=true});
                 // Setting exitRequested makes FormClosing do a real shutdown instead of hiding to
                 // the tray.
                 exitRequested=true;Close();

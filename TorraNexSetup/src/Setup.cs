@@ -120,8 +120,7 @@ public class Setup : Form
             // reinstall follows the current choice.
             if (startup.Checked) Shortcut(startupFolder, exe);
             else if (File.Exists(LinkPath(startupFolder))) File.Delete(LinkPath(startupFolder));
-            var start = new ProcessStartInfo(exe) { UseShellExecute = true };
-            Process.Start(start);
+            Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true });
             MessageBox.Show("Installed. Paste your device credential once. To resume tracking on later logins, enable Remember consent in the app. Pause disables automatic tracking until you enable it again.");
             // This is the main form, so closing it ends Application.Run and the installer exits.
             Close();
